@@ -170,7 +170,7 @@ namespace TelteMex
             {
                 int owner;
                 if (!int.TryParse(parent, out owner) || !name.StartsWith(
-                        BuildFlavor.Name + "-", StringComparison.Ordinal) || name.Length != 42) return 2;
+                        BuildFlavor.Name + "-", StringComparison.Ordinal) || name.Length != BuildFlavor.Name.Length + 1 + 32) return 2;
                 using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", name,
                     PipeDirection.InOut, PipeOptions.None))
                 {
