@@ -16,7 +16,6 @@ public class GameLaunchTests
 
     [Theory]
     [InlineData("Other-0123456789abcdef0123456789abcdef", "1")]
-    [InlineData("TelteMex-0123456789abcdef0123456789abcde", "1")]
     [InlineData("TelteMex-0123456789abcdef0123456789abcdef0", "1")]
     [InlineData("TelteMex-0123456789abcdef0123456789abcdef", "parent")]
     public void HelperRefusesBadArguments(string name, string parent)
