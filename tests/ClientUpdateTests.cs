@@ -20,6 +20,8 @@ public class ClientUpdateTests : IDisposable
     UpdateEngine Engine(bool gameRunning = false) { return new UpdateEngine(server.State, null, () => gameRunning, true); }
     string InClient(string path) { return Path.Combine(server.Client, path); }
     static byte[] Bytes(string text) { return Encoding.UTF8.GetBytes(text); }
+    // A manifest line for a file that the test lists but does not serve.
+    static string Listed(string path, string text) { return UpdateServer.Line(new UpdateFile { Path = path, Size = Bytes(text).Length, Hash = UpdateServer.Sha256(Bytes(text)) }); }
 
     List<UpdateFile> ServeClient(string version = "1.0")
     {
@@ -34,7 +36,10 @@ public class ClientUpdateTests : IDisposable
         {
             using (var zip = new ZipArchive(memory, ZipArchiveMode.Create))
                 for (int i = 0; i < pathsAndTexts.Length; i += 2)
-                    using (var entry = zip.CreateEntry(pathsAndTexts[i]).Open()) entry.Write(Bytes(pathsAndTexts[i + 1]), 0, Bytes(pathsAndTexts[i + 1]).Length);
+                {
+                    byte[] data = Bytes(pathsAndTexts[i + 1]);
+                    using (var entry = zip.CreateEntry(pathsAndTexts[i]).Open()) entry.Write(data, 0, data.Length);
+                }
             return memory.ToArray();
         }
     }
@@ -73,8 +78,7 @@ public class ClientUpdateTests : IDisposable
     {
         byte[] zip = Zip("RF_Online.bin", "game binary", "Data/Sub/item.edf", "items");
         server.Serve("client.zip", zip);
-        server.WriteManifest("VERSION|1\n" + ArchiveLine(zip, 16) + UpdateServer.Line(new UpdateFile { Path = "RF_Online.bin", Size = 11, Hash = UpdateServer.Sha256(Bytes("game binary")) })
-            + UpdateServer.Line(new UpdateFile { Path = "Data/Sub/item.edf", Size = 5, Hash = UpdateServer.Sha256(Bytes("items")) }));
+        server.WriteManifest("VERSION|1\n" + ArchiveLine(zip, 16) + Listed("RF_Online.bin", "game binary") + Listed("Data/Sub/item.edf", "items"));
         var engine = Engine();
         var manifest = await engine.ReadManifest(server.Manifest, none);
         Assert.True(BootstrapInstaller.Needed(server.Client, server.State));
@@ -134,7 +138,7 @@ public class ClientUpdateTests : IDisposable
     [Fact]
     public void InstallerRefusesAnArchiveThatDoesNotMatchTheManifestBeforeWriting()
     {
-        string bin = UpdateServer.Line(new UpdateFile { Path = "RF_Online.bin", Size = 11, Hash = UpdateServer.Sha256(Bytes("game binary")) });
+        string bin = Listed("RF_Online.bin", "game binary");
         string archive = Path.Combine(server.State, "client.zip");
         foreach (var (zip, unpacked, message) in new[] {
             (Zip("RF_Online.bin", "game binary", "extra.txt", "x"), 12L, "Запрещённый или повторный путь в архиве: extra.txt"),
