@@ -49,8 +49,7 @@ public class GameLaunchTests
     [Fact]
     public void StartRefusesRightsThatTheKeyDidNotSign()
     {
-        string rights = "{\"payload\":\"" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("{\"account\":\"player\"}"))
-            + "\",\"signature\":\"" + Convert.ToBase64String(new byte[384]) + "\"}";
+        string rights = LoginTests.Forged("{\"account\":\"player\"}");
         bool launched = false;
         var error = Assert.Throws<IOException>(() => GameSessions.Start(new GameStart { Account = "player", Rights = rights },
             () => { launched = true; return null; }));

@@ -73,8 +73,12 @@ public class LoginTests : IDisposable
     {
         Assert.Equal("Не удалось подтвердить Premium/GM на сервере. Повторите вход позже.",
             Assert.Throws<IOException>(() => Entitlements.Fetch("player", "Secret9", CancellationToken.None, "127.0.0.1")).Message);
-        string forged = "{\"payload\":\"" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("{\"account\":\"player\",\"gm\":true}"))
-            + "\",\"signature\":\"" + Convert.ToBase64String(new byte[384]) + "\"}";
-        Assert.Throws<IOException>(() => Entitlements.Verify(forged, "player"));
+        Assert.Throws<IOException>(() => Entitlements.Verify(Forged("{\"account\":\"player\",\"gm\":true}"), "player"));
+    }
+
+    /// <summary>A rights envelope with the given payload and a signature that the key did not make.</summary>
+    internal static string Forged(string payload)
+    {
+        return "{\"payload\":\"" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(payload)) + "\",\"signature\":\"" + Convert.ToBase64String(new byte[384]) + "\"}";
     }
 }
