@@ -21,6 +21,7 @@ namespace TelteMex
         private readonly ComboBox mode=new ComboBox();
         private readonly Dictionary<string,Action> changes=new Dictionary<string,Action>();
         private readonly TextBlock status=new TextBlock();
+        private readonly string fileResolution;
 
         public GameOptionsWindow(Window owner,string root)
         {
@@ -70,7 +71,7 @@ namespace TelteMex
             resolution.IsEnabled=options.Has("RenderState","ScreenXSize")&&options.Has("RenderState","ScreenYSize");
             // If a size key is missing, this falls back to 1280x720, but saving is blocked while
             // resolution is disabled.
-            string current=options.Get("RenderState","ScreenXSize","1280")+"x"+options.Get("RenderState","ScreenYSize","720");
+            string current=fileResolution=options.Get("RenderState","ScreenXSize","1280")+"x"+options.Get("RenderState","ScreenYSize","720");
             FillResolutions(current);
             // The current choice carries over to the new filter. The value from the file is used
             // when nothing is selected.
@@ -158,7 +159,7 @@ namespace TelteMex
             try {
                 resolution.Items.Clear();
                 List<string> all=new List<string>(GameOptions.Resolutions);
-                if(!all.Contains(selected)) all.Add(selected);
+                if(!all.Contains(fileResolution)) all.Add(fileResolution);
                 string category=format.SelectedItem as string;
                 foreach(string item in all) if(category=="Все форматы"||Aspect(item)==category) resolution.Items.Add(item);
                 if(resolution.Items.Contains(selected)) resolution.SelectedItem=selected; else if(resolution.Items.Count>0) resolution.SelectedIndex=0;

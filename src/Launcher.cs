@@ -739,7 +739,7 @@ namespace TelteMex
             // A second close request while a cancel is already pending is swallowed instead of
             // asking again.
             if (closeAfterCancel) return;
-            if (MessageBox.Show(Window, "Остановить загрузку и закрыть лаунчер? Загруженные части сохранятся.", "TelteMex", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes) { closeAfterCancel = true; operation.Cancel(); }
+            if (MessageBox.Show(Window, "Остановить загрузку и закрыть лаунчер? Загруженные части сохранятся.", "TelteMex", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes) { if (operation == null) e.Cancel = false; else { closeAfterCancel = true; operation.Cancel(); } }
         }
         private void ShowSettings()
         {
