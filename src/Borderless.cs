@@ -74,13 +74,13 @@ namespace TelteMex
                 int next = current & ~(int)(0x00C00000 | 0x00040000 | 0x00020000 | 0x00010000) | unchecked((int)0x80000000);
                 Rectangle bounds = Screen.FromHandle(best).Bounds;
                 if (current != next) SetWindowLong(best, -16, next);
-                Rect current2;
+                Rect placement;
                 // SetWindowPos runs when the style changed or the window is off the monitor
                 // bounds. SWP_FRAMECHANGED makes a new style take effect.
-                if (current != next || !GetWindowRect(best, out current2)
-                    || current2.Left != bounds.Left || current2.Top != bounds.Top
-                    || current2.Right - current2.Left != bounds.Width
-                    || current2.Bottom - current2.Top != bounds.Height)
+                if (current != next || !GetWindowRect(best, out placement)
+                    || placement.Left != bounds.Left || placement.Top != bounds.Top
+                    || placement.Right - placement.Left != bounds.Width
+                    || placement.Bottom - placement.Top != bounds.Height)
                 {
                     SetWindowPos(best, IntPtr.Zero, bounds.Left, bounds.Top,
                         bounds.Width, bounds.Height, 0x0004 | 0x0020 | 0x0040 | 0x0200);

@@ -37,18 +37,18 @@ namespace TelteMex
             if(owner.IsLoaded) Window.Owner=owner;
             // Shares the owner's resources so its styles apply here too.
             Window.Resources=owner.Resources;
-            Grid root2=new Grid { Margin=new Thickness(25) };
-            root2.RowDefinitions.Add(new RowDefinition { Height=GridLength.Auto });
-            root2.RowDefinitions.Add(new RowDefinition());
-            root2.RowDefinitions.Add(new RowDefinition { Height=GridLength.Auto });
-            Window.Content=root2;
+            Grid layout=new Grid { Margin=new Thickness(25) };
+            layout.RowDefinitions.Add(new RowDefinition { Height=GridLength.Auto });
+            layout.RowDefinitions.Add(new RowDefinition());
+            layout.RowDefinitions.Add(new RowDefinition { Height=GridLength.Auto });
+            Window.Content=layout;
             TextBlock header=new TextBlock { Text="Настройки игры",FontFamily=new FontFamily("Georgia"),FontSize=26,Margin=new Thickness(0,0,0,20) };
-            root2.Children.Add(header);
+            layout.Children.Add(header);
             // The window has no frame, so dragging the header is the only way to move it.
             header.MouseLeftButtonDown+=delegate { Window.DragMove(); };
             ScrollViewer scroll=new ScrollViewer { VerticalScrollBarVisibility=ScrollBarVisibility.Auto };
             Grid.SetRow(scroll,1);
-            root2.Children.Add(scroll);
+            layout.Children.Add(scroll);
             StackPanel p=new StackPanel { Margin=new Thickness(0,0,15,0) };
             scroll.Content=p;
             Section(p,"ЭКРАН");
@@ -71,11 +71,11 @@ namespace TelteMex
             resolution.IsEnabled=options.Has("RenderState","ScreenXSize")&&options.Has("RenderState","ScreenYSize");
             // If a size key is missing, this falls back to 1280x720, but saving is blocked while
             // resolution is disabled.
-            string current=fileResolution=options.Get("RenderState","ScreenXSize","1280")+"x"+options.Get("RenderState","ScreenYSize","720");
-            FillResolutions(current);
+            fileResolution=options.Get("RenderState","ScreenXSize","1280")+"x"+options.Get("RenderState","ScreenYSize","720");
+            FillResolutions(fileResolution);
             // The current choice carries over to the new filter. The value from the file is used
             // when nothing is selected.
-            format.SelectionChanged+=delegate { if(!loading) FillResolutions(resolution.SelectedItem as string??current); };
+            format.SelectionChanged+=delegate { if(!loading) FillResolutions(resolution.SelectedItem as string??fileResolution); };
             p.Children.Add(new TextBlock { Text="2K: 2560×1440 · 4K: 3840×2160 · 21:9 и 32:9.\nПолноэкранный режим требует поддержки разрешения монитором и драйвером. Изменения применяются после запуска игры.",TextWrapping=TextWrapping.Wrap,Foreground=Brushes.DarkKhaki,FontSize=11,Margin=new Thickness(0,7,0,18) });
             Section(p,"ГРАФИКА");
             Quality(p,"Текстуры","TextureDetail");
@@ -93,7 +93,7 @@ namespace TelteMex
             Number(p,"Окружение","Sound","AmbVol",0,1,0.05);
             StackPanel foot=new StackPanel { Margin=new Thickness(0,15,0,0) };
             Grid.SetRow(foot,2);
-            root2.Children.Add(foot);
+            layout.Children.Add(foot);
             status.Text="Изменяется только R3Engine.ini. Перед сохранением создаётся резервная копия.";
             status.TextWrapping=TextWrapping.Wrap;status.FontSize=11;status.Foreground=Brushes.DarkKhaki;
             foot.Children.Add(status);

@@ -145,8 +145,8 @@ namespace TelteMex
                         {
                             return new BinaryReader(server, Encoding.UTF8, true).ReadString();
                         });
-                        Task first2 = await Task.WhenAny(read, Task.Delay(TimeSpan.FromSeconds(20), token));
-                        if (first2 != read)
+                        Task firstReply = await Task.WhenAny(read, Task.Delay(TimeSpan.FromSeconds(20), token));
+                        if (firstReply != read)
                         {
                             token.ThrowIfCancellationRequested();
                             throw new IOException("Нет подтверждения запуска игры.");
@@ -183,9 +183,9 @@ namespace TelteMex
                     {
                         return 3;
                     }
-                    using (Process parent2 = Process.GetProcessById(owner))
+                    using (Process launcher = Process.GetProcessById(owner))
                     {
-                        if (!parent2.MainModule.FileName.Equals(Executable,
+                        if (!launcher.MainModule.FileName.Equals(Executable,
                             StringComparison.OrdinalIgnoreCase)) return 4;
                     }
                     BinaryReader reader = new BinaryReader(pipe, Encoding.UTF8, true);

@@ -76,7 +76,7 @@ namespace TelteMex
         {
             settings = Load();
             // The window layout is loaded from the XAML embedded as a resource in the assembly.
-            using (Stream x = Assembly.GetExecutingAssembly().GetManifestResourceStream("MainWindow.xaml")) Window = (Window)XamlReader.Load(x);
+            using (Stream xaml = Assembly.GetExecutingAssembly().GetManifestResourceStream("MainWindow.xaml")) Window = (Window)XamlReader.Load(xaml);
             Window.Icon = BitmapFrame.Create(new Uri(System.IO.Path.Combine(App.Root, "assets", "launcher.ico")));
             UI<Image>("HeaderCrest").Source = LoadImage("site-crest.png");
             UI<Image>("SiteCrest").Source = LoadImage("site-crest.png");
@@ -392,10 +392,10 @@ namespace TelteMex
             try
             {
                 Status("Проверка версии Launcher…");
-                var releaseForLauncher = await new UpdateEngine(App.State, null, null).ReadManifest(new Uri(settings.ManifestUrl), cts.Token);
+                var release = await new UpdateEngine(App.State, null, null).ReadManifest(new Uri(settings.ManifestUrl), cts.Token);
                 // A launcher update that is required blocks the client update. If the new launcher
                 // is staged, the window then closes for the restart.
-                if (!await CheckLauncherUpdate(releaseForLauncher, install, cts.Token)) return;
+                if (!await CheckLauncherUpdate(release, install, cts.Token)) return;
                 bool recoveryPending = BootstrapInstaller.Pending(root, App.State);
                 // A check-only run cannot finish an interrupted archive install, so it stops and
                 // asks for an update instead.
@@ -409,7 +409,7 @@ namespace TelteMex
                     // The archive download reports the generic download phase. It is relabelled
                     // here so the user sees that the client archive is being fetched. This changes
                     // p for the rest of this callback.
-                    if (releaseForLauncher.Archive != null && p.File == releaseForLauncher.Archive.File.Path && p.Phase == "Загрузка файлов") p.Phase = "Загрузка архива клиента";
+                    if (release.Archive != null && p.File == release.Archive.File.Path && p.Phase == "Загрузка файлов") p.Phase = "Загрузка архива клиента";
                     lock (this)
                     {
                         // Repaints within one phase are limited to one every 90 ms. A phase change
@@ -436,23 +436,22 @@ namespace TelteMex
                 string zip = null;
                 // A first install unpacks the archive before the per-file pass. Forcing full
                 // afterwards makes Run check every file the archive produced.
-                if (install && releaseForLauncher.Archive != null && BootstrapInstaller.Needed(root, App.State))
+                if (install && release.Archive != null && BootstrapInstaller.Needed(root, App.State))
                 {
-                    BootstrapInstaller.Space(root, App.State, releaseForLauncher.Archive);
+                    BootstrapInstaller.Space(root, App.State, release.Archive);
                     Status("Загрузка архива клиента…");
-                    zip = await engine.FetchArchive(releaseForLauncher.Archive, new Uri(settings.ManifestUrl), cts.Token);
-                    await Task.Run(() => BootstrapInstaller.Install(root, App.State, zip, releaseForLauncher, onProgress, cts.Token, null, true));
+                    zip = await engine.FetchArchive(release.Archive, new Uri(settings.ManifestUrl), cts.Token);
+                    await Task.Run(() => BootstrapInstaller.Install(root, App.State, zip, release, onProgress, cts.Token, null, true));
                     full = true;
                 }
-                var onceRecoveryPending = recoveryPending;
                 // Recovery from an interrupted archive install also forces the full pass.
-                if (onceRecoveryPending) full = true;
+                if (recoveryPending) full = true;
                 int remaining = await Task.Run(() => engine.Run(root, new Uri(settings.ManifestUrl), install, cts.Token, full));
                 if (remaining == 0)
                 {
                     // The install is marked complete only when the per-file pass leaves nothing to
                     // fix. Otherwise the pending state remains, and the next attempt resumes it.
-                    if (onceRecoveryPending || zip != null) BootstrapInstaller.Complete(root, App.State, zip, releaseForLauncher.Files);
+                    if (recoveryPending || zip != null) BootstrapInstaller.Complete(root, App.State, zip, release.Files);
                     verifiedClient = true;
                     Status("Клиент проверен и готов к запуску");
                     UI<TextBlock>("UpdateFile").Text = "Из кеша: " + engine.CacheHits + " · SHA-256: " + engine.HashChecks;

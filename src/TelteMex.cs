@@ -105,16 +105,16 @@ namespace TelteMex
                 worldIp = ip.GetAddressBytes();
             }
             if (config.WorldPort != 0) worldPort = config.WorldPort;
-            var set1 = new byte[93];
-            Put32(set1, 0, BitConverter.ToUInt32(worldIp, 0) ^ 3416017722u);
-            Put16(set1, 4, (ushort)(worldPort ^ 20406));
+            var defaultSet = new byte[93];
+            Put32(defaultSet, 0, BitConverter.ToUInt32(worldIp, 0) ^ 3416017722u);
+            Put16(defaultSet, 4, (ushort)(worldPort ^ 20406));
             var accountBytes = Fixed(account);
-            Buffer.BlockCopy(accountBytes, 0, set1, 6, accountBytes.Length);
-            Put32(set1, 57, serial ^ 1852170415u);
+            Buffer.BlockCopy(accountBytes, 0, defaultSet, 6, accountBytes.Length);
+            Put32(defaultSet, 57, serial ^ 1852170415u);
             var keys = new[] { 3486458598u, 1539104367u, 2900319962u, 3167558455u };
-            for (int i = 0; i < 4; i++) Put32(set1, 61 + i * 4, BitConverter.ToUInt32(data, 7 + i * 4) ^ keys[i]);
-            Put16(set1, 77, 19258); Put32(set1, 79, unchecked((uint)(data[23] != 0 ? -929294278 : -761518021) ^ serial)); Put32(set1, 83, unchecked((uint)(type == 1 || type == 6 || type == 7 ? -929294277 : -929294278))); Put32(set1, 87, 0); Put16(set1, 91, (ushort)(Nation(config.Nation) ^ 13015));
-            return new GameStart { Root = System.IO.Path.GetFullPath(root), Host = new IPAddress(worldIp).ToString(), Port = worldPort, Account = account, Password = password, DefaultSet = set1 };
+            for (int i = 0; i < 4; i++) Put32(defaultSet, 61 + i * 4, BitConverter.ToUInt32(data, 7 + i * 4) ^ keys[i]);
+            Put16(defaultSet, 77, 19258); Put32(defaultSet, 79, unchecked((uint)(data[23] != 0 ? -929294278 : -761518021) ^ serial)); Put32(defaultSet, 83, unchecked((uint)(type == 1 || type == 6 || type == 7 ? -929294277 : -929294278))); Put32(defaultSet, 87, 0); Put16(defaultSet, 91, (ushort)(Nation(config.Nation) ^ 13015));
+            return new GameStart { Root = System.IO.Path.GetFullPath(root), Host = new IPAddress(worldIp).ToString(), Port = worldPort, Account = account, Password = password, DefaultSet = defaultSet };
         }
         static void Put32(byte[] data, int offset, uint value) { Buffer.BlockCopy(BitConverter.GetBytes(value), 0, data, offset, 4); }
         static void Put16(byte[] data, int offset, ushort value) { Buffer.BlockCopy(BitConverter.GetBytes(value), 0, data, offset, 2); }
