@@ -227,7 +227,7 @@ namespace TelteMex
                     }
                     catch
                     {
-                        writer.Write("Не удалось подготовить или запустить " + "RF_Online.bin" + ".");
+                        writer.Write("Не удалось подготовить или запустить RF_Online.bin.");
                         writer.Flush();
                         return 8;
                     }
