@@ -150,7 +150,7 @@ namespace TelteMex
                 if (loaded == null) throw new InvalidDataException();
                 // Blank names are dropped, duplicates are removed ignoring case, and at most 5
                 // profiles are kept. This is the same limit AddProfile enforces.
-                loaded.Profiles = (loaded.Profiles ?? new List<string>()).Where(p => !string.IsNullOrWhiteSpace(p)).Distinct(StringComparer.OrdinalIgnoreCase).Take(5).ToList();
+                loaded.Profiles = (loaded.Profiles ?? new List<string>()).Where(p => !string.IsNullOrWhiteSpace(p)).Distinct(StringComparer.OrdinalIgnoreCase).Take(BuildFlavor.ProfileCapacity).ToList();
                 // Deserialization builds a case-sensitive dictionary, so it is rebuilt with a
                 // case-insensitive comparer to match the profile list. Keys that differ only by
                 // case make this constructor throw, which lands in the catch below and resets the
@@ -262,7 +262,7 @@ namespace TelteMex
             RfSession.Fixed(name); RfSession.Fixed(password);
             bool exists = settings.Profiles.Any(p => p.Equals(name, StringComparison.OrdinalIgnoreCase));
             // Updating an existing name is always allowed. Only a new sixth name is refused.
-            if (!exists && settings.Profiles.Count >= 5) { Status("Можно сохранить до " + 5 + " аккаунтов"); return; }
+            if (!exists && settings.Profiles.Count >= BuildFlavor.ProfileCapacity) { Status("Можно сохранить до " + BuildFlavor.ProfileCapacity + " аккаунтов"); return; }
             // Encryption runs before any change to settings, so a failure here leaves the profile
             // list untouched.
             string encrypted = Credentials.Protect(name, password);

@@ -34,7 +34,7 @@ namespace TelteMex {
         }
 
         private static string JobDirectory(string root) {
-            return Path.Combine(root, "state", "self-update");
+            return Path.Combine(root, BuildFlavor.StateFolder, "self-update");
         }
 
         /// <summary>

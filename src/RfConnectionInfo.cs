@@ -14,22 +14,22 @@ namespace TelteMex
 
     public sealed class RfConnectionInfo
     {
-        public string Host="203.0.113.7";
-        public int Port=10001;
+        public string Host=ConnectionDefaults.Host;
+        public int Port=ConnectionDefaults.LoginPort;
         /// <summary>
         /// A directly created instance has an empty WorldHost; Load sets it to the server host.
         /// </summary>
         public string WorldHost="";
-        public ushort WorldPort=27780;
+        public ushort WorldPort=ConnectionDefaults.WorldPort;
         public string Nation="RU";
 
         public static RfConnectionInfo Load(string root,bool dev=false)
         {
             return new RfConnectionInfo {
-                Host="203.0.113.7",
-                Port=10001,
-                WorldHost="203.0.113.7",
-                WorldPort=27780
+                Host=ConnectionDefaults.Host,
+                Port=ConnectionDefaults.LoginPort,
+                WorldHost=ConnectionDefaults.Host,
+                WorldPort=ConnectionDefaults.WorldPort
             };
         }
     }

@@ -13,7 +13,7 @@ namespace TelteMex
         /// ScriptIgnore keeps this value out of the serialized settings.
         /// </summary>
         [ScriptIgnore]
-        public string ManifestUrl { get { return "http://203.0.113.7/updates/manifest.txt"; } }
+        public string ManifestUrl { get { return ConnectionDefaults.ManifestUrl; } }
         public string GamePath = "";
         public string Theme = "site";
         public List<string> Profiles = new List<string>();
@@ -23,7 +23,7 @@ namespace TelteMex
     public static class App
     {
         public static readonly string Root=AppDomain.CurrentDomain.BaseDirectory;
-        public static readonly string State=Path.Combine(Root,"state");
+        public static readonly string State=Path.Combine(Root,BuildFlavor.StateFolder);
 
         [STAThread]
         public static int Main(string[] args)
