@@ -1,21 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Windows;
-using System.Windows.Documents;
-using System.Windows.Threading;
-using System.Windows.Controls;
-using System.Web.Script.Serialization;
-using System.Net.NetworkInformation;
-using System.Windows.Shapes;
 
 namespace TelteMex
 {
