@@ -103,7 +103,7 @@ namespace TelteMex
             var keys = new[] { 3486458598u, 1539104367u, 2900319962u, 3167558455u };
             for (int i = 0; i < 4; i++) Put32(defaultSet, 61 + i * 4, BitConverter.ToUInt32(data, 7 + i * 4) ^ keys[i]);
             Put16(defaultSet, 77, 19258); Put32(defaultSet, 79, unchecked((uint)(data[23] != 0 ? -929294278 : -761518021) ^ serial)); Put32(defaultSet, 83, unchecked((uint)(type == 1 || type == 6 || type == 7 ? -929294277 : -929294278))); Put32(defaultSet, 87, 0); Put16(defaultSet, 91, (ushort)(Nation(config.Nation) ^ 13015));
-            return new GameStart { Root = System.IO.Path.GetFullPath(root), Host = new IPAddress(worldIp).ToString(), Port = worldPort, Account = account, Password = password, DefaultSet = defaultSet };
+            return new GameStart { Root = Path.GetFullPath(root), Host = new IPAddress(worldIp).ToString(), Port = worldPort, Account = account, Password = password, DefaultSet = defaultSet };
         }
         static void Put32(byte[] data, int offset, uint value) { Buffer.BlockCopy(BitConverter.GetBytes(value), 0, data, offset, 4); }
         static void Put16(byte[] data, int offset, ushort value) { Buffer.BlockCopy(BitConverter.GetBytes(value), 0, data, offset, 2); }
